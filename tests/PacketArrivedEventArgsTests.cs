@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using MyXP;
 using Xunit;
 
 namespace MyXP.Tests
