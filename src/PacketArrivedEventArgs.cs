@@ -241,10 +241,10 @@ namespace MyXP
             }
             m_PackageLength = packageLength;
             //去除缓冲区中超出包长度的部分
-            string m_PackageString = bufString.Substring(0, 3 * m_PackageLength - 1);
+            string packageString = bufString.Substring(0, 3 * m_PackageLength - 1);
             m_IPHeaderLength = ipHeaderLength;
             //获取IP头内容
-            m_IPHeaderContent = m_PackageString.Substring(0, 3 * m_IPHeaderLength - 1);
+            m_IPHeaderContent = packageString.Substring(0, 3 * m_IPHeaderLength - 1);
             //第1个字节的高4位为IP版本
             m_IPVersion = m_IPHeaderContent.Substring(0, 1);
             //字符串中下标为27的两个字符，标志该包作用的协议，值为 01 的时候为 ICMP协议，为 06 的时候为TCP协议，为02的时候为IGMP协议，为11（即17）的时候为UDP协议
@@ -277,7 +277,7 @@ namespace MyXP
             m_MessageLength = m_PackageLength - m_IPHeaderLength;
             //取出内容
             m_MessageContent = m_IPHeaderLength < m_PackageLength
-                                ? m_PackageString.Substring(m_IPHeaderLength * 3)
+                                ? packageString.Substring(m_IPHeaderLength * 3)
                                 : string.Empty;
             //根据包中内容获取TCP头
             try
