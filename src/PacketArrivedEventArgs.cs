@@ -268,8 +268,8 @@ namespace MyXP
                     break;
             }
             //提取源IP位于字符串中的下标36到46
-            string strStartIP = m_IPHeaderContent.Substring(36, 11);
-            m_OriginationIPAddress = getIPAddress(strStartIP);
+            string strOriginationIP = m_IPHeaderContent.Substring(36, 11);
+            m_OriginationIPAddress = getIPAddress(strOriginationIP);
             //提取目标IP位于字符串中的下标48到58
             string strDestinationIP = m_IPHeaderContent.Substring(48, 11);
             m_DestinationIPAddress = getIPAddress(strDestinationIP);
